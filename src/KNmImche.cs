@@ -67,8 +67,10 @@ namespace KNmImcheBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
-            // Replaces the channel reference without closing the previous one; Dispose only
-            // handles the most recent channel.
+            // The channel being replaced is often faulted after a transport failure, so it is
+            // aborted and not closed.
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new ServiceWrapper<IAppServerWcf>(valueA, valueB).Channel;
         }
         #region IAppServer Members
@@ -76,6 +78,7 @@ namespace KNmImcheBD
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
             object result;
+            System.Diagnostics.Stopwatch reloj = System.Diagnostics.Stopwatch.StartNew();
 
             try
             {
@@ -110,8 +113,15 @@ namespace KNmImcheBD
                     return returndata;
                 }
             }
-            catch (TimeoutException)
+            catch (TimeoutException e)
             {
+                // After a real timeout the server may have applied the delta already, so it is not
+                // sent again. Mono reports a dropped connection as a timeout that comes at once;
+                // that one is retried like a transport failure.
+                if (reloj.Elapsed >= ((IContextChannel)com).OperationTimeout)
+                {
+                    throw new COMException(e.GetType().FullName + Message);
+                }
                 InicializaServer();
                 object returndata = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (returndata == null)
@@ -531,6 +541,7 @@ namespace KNmImcheBD
 
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
+            System.Diagnostics.Stopwatch reloj = System.Diagnostics.Stopwatch.StartNew();
             try{
                 object[] pDataIN_in = (object[])pDataIN;
                 object[] pDataOUT_out;
@@ -550,8 +561,14 @@ namespace KNmImcheBD
                 pDataOUT = pDataOUT_out;
                 return result;
             }
-            catch (TimeoutException)
+            catch (TimeoutException e)
             {
+                // After a real timeout the server may have run the statement already, so it is not
+                // sent again; a timeout that comes at once is a dropped connection and is retried.
+                if (reloj.Elapsed >= ((IContextChannel)com).OperationTimeout)
+                {
+                    throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
+                }
                 InicializaServer();
                 object[] pDataIN_in = (object[])pDataIN;
                 object[] pDataOUT_out;

@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using AppServer;
@@ -47,6 +48,30 @@ namespace KNmImcheBD.Tests
             return servidor;
         }
 
+        /// <summary>
+        /// Makes every insert into the table nombre take seconds on the server (a trigger counts a
+        /// cross join) and gives servidor's channel a half-second timeout, so the client times out
+        /// while the server goes on and completes the call.
+        /// </summary>
+        static void Lenta(KNmImche servidor, string nombre)
+        {
+            object filas;
+            string error;
+            Assert.Equal(0, servidor.EjecutarSQL(new object[] { "CREATE TABLE IF NOT EXISTS numeros AS WITH RECURSIVE n(x) AS (SELECT 1 UNION ALL SELECT x + 1 FROM n WHERE x < 600) SELECT x FROM n" }, out filas, out error));
+            Assert.Equal(0, servidor.EjecutarSQL(new object[] { "CREATE TRIGGER " + nombre + "_lenta AFTER INSERT ON " + nombre + " BEGIN SELECT count(*) FROM numeros a, numeros b, numeros c; END" }, out filas, out error));
+            object canal = typeof(KNmImche).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(servidor);
+            ((IContextChannel)canal).OperationTimeout = TimeSpan.FromMilliseconds(500);
+        }
+
+        /// <summary>Counts the rows of the table nombre whose codigo is codigo, once the server is free.</summary>
+        static object Contar(string nombre, int codigo)
+        {
+            object filas;
+            string error;
+            Assert.Equal(0, Conectar(puerto).EjecutarSQL(new object[] { "SELECT count(*) FROM " + nombre + " WHERE codigo = ?", codigo }, out filas, out error));
+            return ((object[])filas)[0];
+        }
+
         [Fact]
         public void ProgramLogin_AceptaUsuarioConocidoYRechazaClaveErrada()
         {
@@ -87,6 +112,12 @@ namespace KNmImcheBD.Tests
 
             Assert.Contains("6\tseis\textra", (string)servidor.AS_ApplyUpdates("cambios", "6\tseis\textra", -1, out errores, ref ownerData));
             Assert.Equal(1, errores);
+
+            // A timeout is not retried: the server may have applied the delta already.
+            Lenta(servidor, "cambios");
+            COMException tiempo = Assert.Throws<COMException>(() => servidor.AS_ApplyUpdates("cambios", "7\tsiete", -1, out errores, ref ownerData));
+            Assert.Contains("El tiempo de inactividad ha sido superado", tiempo.Message);
+            Assert.Equal("1", Contar("cambios", 7));
         }
 
         [Fact]
@@ -152,6 +183,12 @@ namespace KNmImcheBD.Tests
             Assert.Equal(new object[] { "tres" }, (object[])filas);
             Assert.Equal(1, servidor.EjecutarSQL(new object[] { "SELEC mal" }, out filas, out error));
             Assert.Contains("syntax error", error);
+
+            // A timeout is not retried: the server may have run the statement already.
+            Lenta(servidor, "sentencias");
+            COMException tiempo = Assert.Throws<COMException>(() => servidor.EjecutarSQL(new object[] { "INSERT INTO sentencias VALUES (?, ?)", 7, "siete" }, out filas, out error));
+            Assert.Contains("El tiempo de inactividad ha sido superado", tiempo.Message);
+            Assert.Equal("1", Contar("sentencias", 7));
         }
 
         [Fact]
