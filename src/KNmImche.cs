@@ -11,7 +11,7 @@ namespace KNmImcheBD
     [ComVisible(true)]
     public interface IKNmImche
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string servidor, string servicio);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();
@@ -41,8 +41,8 @@ namespace KNmImcheBD
         object g_data_in;
         object g_data_out;
         string g_Txterror;
-        string g_valueA;
-        string g_valueB;
+        string g_servidor;
+        string g_servicio;
 
         /// <summary>
         /// Builds a fresh channel from the last address values and replays the last login input,
@@ -52,7 +52,7 @@ namespace KNmImcheBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_servicio);
             // ProgramLogin returns 1 for a rejected login, and the text it puts in g_Txterror
             // becomes the COM error. If this login fails at the transport level, ProgramLogin
             // returns 0, so no exception is raised and the retry that follows runs on a channel
@@ -63,15 +63,15 @@ namespace KNmImcheBD
             }
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string servidor, string servicio)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_servidor = servidor;
+            g_servicio = servicio;
             // The channel being replaced is often faulted after a transport failure, so it is
             // aborted and not closed.
             if (com != null)
                 ((IClientChannel)com).Abort();
-            com = new ServiceWrapper<IAppServerWcf>(valueA, valueB).Channel;
+            com = new ServiceWrapper<IAppServerWcf>(servidor, servicio).Channel;
         }
         #region IAppServer Members
 
