@@ -33,7 +33,7 @@ namespace KNmImcheBD
         /// Text for transport and timeout failures that are not retried; the caller sees the
         /// exception type name followed by this message instead of the WCF message.
         /// </summary>
-        private string Message="El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        private string MensajeInactividad="El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
         public KNmImche()
         {
         }
@@ -120,7 +120,7 @@ namespace KNmImcheBD
                 // that one is retried like a transport failure.
                 if (reloj.Elapsed >= ((IContextChannel)com).OperationTimeout)
                 {
-                    throw new COMException(e.GetType().FullName + Message);
+                    throw new COMException(e.GetType().FullName + MensajeInactividad);
                 }
                 InicializaServer();
                 object returndata = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
@@ -231,7 +231,7 @@ namespace KNmImcheBD
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + MensajeInactividad);
             }
             catch (System.Exception e)
             {
@@ -255,7 +255,7 @@ namespace KNmImcheBD
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + MensajeInactividad);
             }
             catch (System.Exception e)
             {
@@ -280,7 +280,7 @@ namespace KNmImcheBD
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + MensajeInactividad);
             }
             catch (System.Exception e)
             {
@@ -304,7 +304,7 @@ namespace KNmImcheBD
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + MensajeInactividad);
             }
             catch (System.Exception e)
             {
@@ -327,7 +327,7 @@ namespace KNmImcheBD
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + MensajeInactividad);
             }
             catch (System.Exception e)
             {
@@ -407,11 +407,11 @@ namespace KNmImcheBD
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + MensajeInactividad);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + MensajeInactividad);
             }
             catch (System.Exception e)
             {
@@ -432,11 +432,11 @@ namespace KNmImcheBD
             }
             catch (CommunicationException e)
             {
-                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException e)
             {
-                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (System.Exception e)
             {
@@ -455,11 +455,11 @@ namespace KNmImcheBD
             }
             catch (CommunicationException e)
             {
-                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException e)
             {
-                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (System.Exception e)
             {
@@ -480,11 +480,11 @@ namespace KNmImcheBD
             }
             catch (CommunicationException e)
             {
-                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException e)
             {
-                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (System.Exception e)
             {
@@ -504,11 +504,11 @@ namespace KNmImcheBD
             }
             catch (CommunicationException e)
             {
-                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException e)
             {
-                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (System.Exception e)
             {
@@ -527,11 +527,11 @@ namespace KNmImcheBD
             }
             catch (CommunicationException e)
             {
-                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException e)
             {
-                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (System.Exception e)
             {
@@ -567,7 +567,7 @@ namespace KNmImcheBD
                 // sent again; a timeout that comes at once is a dropped connection and is retried.
                 if (reloj.Elapsed >= ((IContextChannel)com).OperationTimeout)
                 {
-                    throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
+                    throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + MensajeInactividad);
                 }
                 InicializaServer();
                 object[] pDataIN_in = (object[])pDataIN;
