@@ -346,10 +346,9 @@ namespace KNmImcheBD
                 // Saves the input before the cast so InicializaServer can replay the same login
                 // after a reconnect.
                 g_data_in = p_data_in;
-                object[] pDataIN = (object[])p_data_in;
                 object[] pDataOUT = null;
 
-                int result = com.ProgramLogin(pDataIN, out pDataOUT, out p_txtError);
+                int result = com.ProgramLogin((object[])p_data_in, out pDataOUT, out p_txtError);
                 p_data_out = pDataOUT;
                 return result;
             }
@@ -470,9 +469,8 @@ namespace KNmImcheBD
         public void BuscarPathProgramaArreglo(object pArrPrograma, string pStParams, string pStTipUsua,string pStCodUsua, out object pDataOUT) 
         {
             try{
-                object[] pArrPrograma_in = (object[])pArrPrograma;
                 object[] pDataOUT_out;
-                com.BuscarPathProgramaArreglo(pArrPrograma_in, pStParams, pStTipUsua, pStCodUsua, out pDataOUT_out);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out pDataOUT_out);
                 pDataOUT = pDataOUT_out;
             }
             catch (FaultException excep){
@@ -495,9 +493,7 @@ namespace KNmImcheBD
         public int GenerarRMT(object pDataIN)
         {
             try{
-                object[] pDataIN_in = (object[])pDataIN;
-                int result = com.GenerarRMT(pDataIN_in);
-                return result;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException excep){
                 throw new COMException(excep.Message);
@@ -519,8 +515,7 @@ namespace KNmImcheBD
         public void AsignaEmpresa(object pDataIN)
         {
             try{
-                object[] pDataIN_in = (object[])pDataIN;
-                com.AsignaEmpresa(pDataIN_in);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException excep){
                 throw new COMException(excep.Message);
@@ -543,9 +538,8 @@ namespace KNmImcheBD
         {
             System.Diagnostics.Stopwatch reloj = System.Diagnostics.Stopwatch.StartNew();
             try{
-                object[] pDataIN_in = (object[])pDataIN;
                 object[] pDataOUT_out;
-                int result = com.EjecutarSQL(pDataIN_in, out pDataOUT_out, out pStError);
+                int result = com.EjecutarSQL((object[])pDataIN, out pDataOUT_out, out pStError);
                 pDataOUT = pDataOUT_out;
                 return result;
             }
@@ -555,9 +549,8 @@ namespace KNmImcheBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                object[] pDataIN_in = (object[])pDataIN;
                 object[] pDataOUT_out;
-                int result = com.EjecutarSQL(pDataIN_in, out pDataOUT_out, out pStError);
+                int result = com.EjecutarSQL((object[])pDataIN, out pDataOUT_out, out pStError);
                 pDataOUT = pDataOUT_out;
                 return result;
             }
@@ -570,9 +563,8 @@ namespace KNmImcheBD
                     throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + MensajeInactividad);
                 }
                 InicializaServer();
-                object[] pDataIN_in = (object[])pDataIN;
                 object[] pDataOUT_out;
-                int result = com.EjecutarSQL(pDataIN_in, out pDataOUT_out, out pStError);
+                int result = com.EjecutarSQL((object[])pDataIN, out pDataOUT_out, out pStError);
                 pDataOUT = pDataOUT_out;
                 return result;
             }
