@@ -57,7 +57,7 @@ namespace KNmImcheBD
             // becomes the COM error. If this login fails at the transport level, ProgramLogin
             // returns 0, so no exception is raised and the retry that follows runs on a channel
             // that may not be usable.
-            if (ProgramLogin(g_data_in, out  g_data_out, out g_Txterror) == 1)
+            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new System.Runtime.InteropServices.COMException(g_Txterror);
             }
@@ -172,11 +172,11 @@ namespace KNmImcheBD
 
             try
             {
-                result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref param, ref OwnerData); ;
+                result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref param, ref OwnerData);
                 // Params is reset to an empty string after the call, so any changes the server
                 // made to the parameter array are not passed back to the COM caller.
                 Params = "";
-            return result;
+                return result;
             }
             catch (FaultException excep){
                 throw new COMException(excep.Message);
@@ -207,7 +207,7 @@ namespace KNmImcheBD
             // Any value that is not DBNull must already be an object array. Another type causes an
             // InvalidCastException here, outside the try block, so it reaches the caller without
             // being turned into a COMException.
-            if ((!(Data is System.DBNull)))
+            if (!(Data is System.DBNull))
             {
                 param = (object[])Data;
             }
@@ -322,7 +322,7 @@ namespace KNmImcheBD
                 throw new COMException(excep.Message);
             }
             catch (CommunicationException excep){
-            	throw new COMException(excep.Message);
+                throw new COMException(excep.Message);
 
             }
             catch (TimeoutException e)
